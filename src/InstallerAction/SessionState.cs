@@ -1,0 +1,12 @@
+namespace LandaNex;
+
+internal enum SessionState
+{
+    Idle,
+    DeviceDetected,
+    Authenticating,
+    Uploading,
+    Complete,
+    Unlinked,
+    Failed,
+}

@@ -1,0 +1,59 @@
+using System.Drawing;
+
+namespace LandaNex;
+
+/// <summary>
+/// Owns "what color is the tray icon right now" as a small internal state machine. The device
+/// vanishing mid-upload is the separate <see cref="MarkInterrupted"/> action.
+/// </summary>
+internal sealed class TrayIndicator
+{
+    // Guards _lastOutcome so each transition is atomic.
+    private readonly object _lock = new();
+
+    // The last clearing outcome of this run.
+    private SessionState? _lastOutcome;
+
+    /// <summary>
+    /// Forgets any earlier clearing outcome.
+    /// </summary>
+    public void ForgetOutcome()
+    {
+        lock (_lock) { _lastOutcome = null; }
+    }
+
+    /// <summary>
+    /// The device vanished partway through an upload: records Failed as the outcome and shows red.
+    /// </summary>
+    public TrayLook MarkInterrupted()
+    {
+        // Interruption IS a clearing outcome: remember it.
+        lock (_lock) { _lastOutcome = SessionState.Failed; }
+        return LookFor(SessionState.Failed, persisted: true);
+    }
+
+    private static TrayLook LookFor(SessionState state, bool persisted)
+    {
+        var look = state switch
+        {
+            SessionState.DeviceDetected or SessionState.Authenticating or SessionState.Uploading
+                => new TrayLook(Color.Goldenrod, "Ixritix -- uploading..."),
+            SessionState.Complete => new TrayLook(Color.ForestGreen, "Ixritix -- upload complete, safe to unplug"),
+            SessionState.Unlinked or SessionState.Failed => new TrayLook(Color.Firebrick, "Ixritix -- attention needed (see notification)"),
+            _ => new TrayLook(null, "LandaNex -- no device"),
+        };
+
+        // A persisted look keeps its color but its tooltip speaks of the last run.
+        if (persisted && look.Dot.HasValue)
+        {
+            look = look with
+            {
+                Tooltip = state == SessionState.Complete
+                    ? "Ixritix -- last upload completed"
+                    : "Ixritix -- last run needed attention",
+            };
+        }
+
+        return look;
+    }
+}

@@ -1,0 +1,4 @@
+namespace LandaNex;
+
+internal enum ToastLevel { Info, Warning, Error }
+internal enum UploadStatus { Pending, Ok, Duplicate, Empty, Failed }
