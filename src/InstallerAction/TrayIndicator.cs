@@ -23,6 +23,22 @@ internal sealed class TrayIndicator
     }
 
     /// <summary>
+    /// The look for a new session state. Complete, Unlinked and Failed are clearing outcomes and
+    /// are remembered; back at Idle, the remembered outcome keeps its color (persisted).
+    /// </summary>
+    public TrayLook Update(SessionState state)
+    {
+        lock (_lock)
+        {
+            if (state is SessionState.Complete or SessionState.Unlinked or SessionState.Failed)
+                _lastOutcome = state;
+            else if (state == SessionState.Idle && _lastOutcome is { } outcome)
+                return LookFor(outcome, persisted: true);
+        }
+        return LookFor(state, persisted: false);
+    }
+
+    /// <summary>
     /// The device vanished partway through an upload: records Failed as the outcome and shows red.
     /// </summary>
     public TrayLook MarkInterrupted()

@@ -2,6 +2,15 @@ using System.Text.RegularExpressions;
 
 namespace LandaNex;
 
+/// <summary>A located Ixritix: its COM port and the drive it mounted ("" when not identified).</summary>
+internal readonly record struct DeviceInfo(string ComPort, string DrivePath);
+
+/// <summary>A serial-port PnP entity of the Ixritix, with its normalized ContainerId.</summary>
+internal readonly record struct PnpPort(string PnpDeviceId, string Name, string ContainerId);
+
+/// <summary>A USB disk with its ContainerId, the drive letter of its volume and its model.</summary>
+internal readonly record struct PnpDisk(string PnpDeviceId, string ContainerId, string DriveLetter, string Model);
+
 /// <summary>
 /// Pure matching logic behind <see cref="IxritixDeviceLocator"/>. Everything here is a
 /// function of its inputs.

@@ -92,7 +92,7 @@ internal sealed class SerialComms : ISerialComms
     }
 
     private static string LastNonEmptyLine(string raw) =>
-        raw.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? string.Empty;
+        raw.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).LastOrDefault(l => l.Length > 0) ?? string.Empty;
 
     public void Dispose()
     {

@@ -256,9 +256,9 @@ internal sealed class TusUploader
     /// PATCH one chunk; returns the server's new Upload-Offset.
     private async Task<long> PatchChunkAsync(string location, Memory<byte> chunk, long offset, CancellationToken ct)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Patch, location)
+        using var request = new HttpRequestMessage(new HttpMethod("PATCH"), location)
         {
-            Content = new ReadOnlyMemoryContent(chunk)
+            Content = new ByteArrayContent(chunk.ToArray())
         };
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/offset+octet-stream");
         request.Content.Headers.ContentLength = chunk.Length;

@@ -38,7 +38,6 @@ internal static class Program
             AppLogger.LogError("Fatal unhandled exception", (Exception)e.ExceptionObject);
         };
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         ApplicationConfiguration.Initialize();
         Application.Run(new TrayApp());
 
