@@ -10,14 +10,14 @@ public sealed class DeviceWatcherTests : IDisposable
     private readonly string _inventory = Path.Combine(Path.GetTempPath(), $"lnx-wmi-{Guid.NewGuid():N}.json");
     private readonly DeviceWatcher _watcher = new(final => IxritixDeviceLocator.Locate(final),
         TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(100), TimeSpan.FromMilliseconds(500));
-    private readonly List<DeviceInfo> _connected = new();
+    private readonly List<object> _seen = new();
     private readonly SemaphoreSlim _events = new(0);
 
     public DeviceWatcherTests()
     {
         Environment.SetEnvironmentVariable("LANDANEX_WMI_INVENTORY", _inventory);
-        _watcher.DeviceConnected += (_, info) => { lock (_connected) _connected.Add(info); _events.Release(); };
-        _watcher.DeviceDisconnected += (_, _) => _events.Release();
+        _watcher.DeviceConnected += (_, info) => Seen(info);
+        _watcher.DeviceDisconnected += (_, _) => Seen("disconnected");
         _watcher.Start();
     }
 
@@ -58,24 +58,27 @@ public sealed class DeviceWatcherTests : IDisposable
             associations = disks.SelectMany(d => d.Links),
         }));
 
+    private void Seen(object e)
+    {
+        lock (_seen) _seen.Add(e);
+        _events.Release();
+    }
+
     private async Task<bool> NextEvent() => await _events.WaitAsync(TimeSpan.FromSeconds(8));
 
     [Fact]
     public async Task A_plugged_recorder_is_reported_once_with_its_port_and_drive_and_its_removal_disconnects()
     {
-        var disconnected = new TaskCompletionSource<bool>();
-        _watcher.DeviceDisconnected += (_, _) => disconnected.TrySetResult(true);
         Plug(Port("{C0FFEE00-0000-0000-0000-000000000001}"),
             Disk(1, "/media/other", "{C0FFEE00-0000-0000-0000-000000000002}"),
             Disk(2, "/media/ixritix", "{C0FFEE00-0000-0000-0000-000000000001}"));
 
         Assert.True(await NextEvent());
-        Assert.Equal(new DeviceInfo("COM9", "/media/ixritix"), Assert.Single(_connected));
-
+        Assert.False(await _events.WaitAsync(TimeSpan.FromSeconds(2.5)));   // reported once, through the next poll
         File.WriteAllText(_inventory, "{}");
         Assert.True(await NextEvent());
-        Assert.True(disconnected.Task.IsCompleted);
-        Assert.Single(_connected);
+
+        lock (_seen) Assert.Equal(new object[] { new DeviceInfo("COM9", "/media/ixritix"), "disconnected" }, _seen);
     }
 
     [Fact]
@@ -84,6 +87,6 @@ public sealed class DeviceWatcherTests : IDisposable
         Plug(Port(DeviceMatchParser.NoContainerId), Disk(1, "/media/a", ""), Disk(2, "/media/b", ""));
 
         Assert.True(await NextEvent());
-        Assert.Equal(new DeviceInfo("COM9", ""), Assert.Single(_connected));
+        lock (_seen) Assert.Equal(new DeviceInfo("COM9", ""), Assert.Single(_seen));
     }
 }
