@@ -64,7 +64,7 @@ internal sealed class SupabaseClient : ISupabaseClient
             new HttpRequestMessage(HttpMethod.Get, ManifestPath(bucketPath)), ct);
         if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
             return null!;
-        await ThrowIfFailedAsync(resp, "manifest download", ct);
+        resp.EnsureSuccessStatusCode();
         return (await resp.Content.ReadFromJsonAsync<UploadManifest>(Json, ct))!;
     }
 
@@ -76,7 +76,7 @@ internal sealed class SupabaseClient : ISupabaseClient
         };
         request.Headers.Add("x-upsert", "true");
         using HttpResponseMessage resp = await SendAsync(request, ct);
-        await ThrowIfFailedAsync(resp, "manifest upload", ct);
+        resp.EnsureSuccessStatusCode();
     }
 
     /// <summary>POSTs a JSON body to an edge function and reads its JSON answer.</summary>
