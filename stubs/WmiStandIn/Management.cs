@@ -61,7 +61,6 @@ public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDi
 
     internal ManagementObjectCollection(List<ManagementObject> items) => _items = items;
 
-    public int Count => _items.Count;
     public IEnumerator<ManagementBaseObject> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     public void Dispose() { }
