@@ -19,7 +19,8 @@ internal interface IKeepAwake
 
 /// <summary>
 /// The Supabase backend over one <see cref="HttpClient"/> whose base address is the project URL;
-/// every request carries the anon key, and the user's access token once it is set.
+/// every request carries the anon key, and the user's access token once it is set, except the
+/// calls made before a run has resolved its user.
 /// </summary>
 internal sealed class SupabaseClient : ISupabaseClient
 {
@@ -79,24 +80,24 @@ internal sealed class SupabaseClient : ISupabaseClient
         resp.EnsureSuccessStatusCode();
     }
 
-    /// <summary>POSTs a JSON body to an edge function and reads its JSON answer.</summary>
-    internal async Task<T> InvokeAsync<T>(string context, string function, object body, CancellationToken ct)
+    /// <summary>POSTs a JSON body to an edge function and reads its JSON answer; <paramref name="anon"/> sends the anon key instead of the access token.</summary>
+    internal async Task<T> InvokeAsync<T>(string context, string function, object body, CancellationToken ct, bool anon = false)
     {
         using HttpResponseMessage resp = await SendAsync(new HttpRequestMessage(HttpMethod.Post, "/functions/v1/" + function)
         {
             Content = JsonContent.Create(body, options: Json),
-        }, ct);
+        }, ct, anon);
         await ThrowIfFailedAsync(resp, context, ct);
         return (await resp.Content.ReadFromJsonAsync<T>(Json, ct))!;
     }
 
     private static string ManifestPath(string bucketPath) => $"/storage/v1/object/{bucketPath.TrimEnd('/')}/manifest.json";
 
-    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct, bool anon = false)
     {
         using (request)
         {
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _accessToken ?? _anonKey);
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", anon ? _anonKey : _accessToken ?? _anonKey);
             return await _http.SendAsync(request, ct);
         }
     }
@@ -119,14 +120,14 @@ internal sealed class EdgeFunctions : IEdgeFunctions
 
     public async Task<string> RequestNonceAsync(string serialNumber, CancellationToken ct = default) =>
         (await _client.InvokeAsync<NonceReply>("verify-device phase 1", "verify-device",
-            new { phase = 1, serialNumber }, ct)).Nonce;
+            new { phase = 1, serialNumber }, ct, anon: true)).Nonce;
 
     public async Task<string> VerifyDeviceAsync(string serialNumber, string nonce, string tag, CancellationToken ct = default) =>
         (await _client.InvokeAsync<DevicePassReply>("verify-device phase 2", "verify-device",
-            new { phase = 2, serialNumber, nonce, tag }, ct)).DevicePass;
+            new { phase = 2, serialNumber, nonce, tag }, ct, anon: true)).DevicePass;
 
     public Task<AuthResult> ResolveUserAsync(string devicePass, string email, CancellationToken ct = default) =>
-        _client.InvokeAsync<AuthResult>("resolve-user", "resolve-user", new { devicePass, email }, ct);
+        _client.InvokeAsync<AuthResult>("resolve-user", "resolve-user", new { devicePass, email }, ct, anon: true);
 
     public Task NotifyUploadCompleteAsync(string email, IReadOnlyList<UploadNotifyFile> files, CancellationToken ct = default) =>
         _client.InvokeAsync<JsonElement>("notify-upload-complete", "notify-upload-complete", new { email, files }, ct);

@@ -111,7 +111,7 @@ internal sealed class DeviceSession
             _toast.Show(new ToastMessage("Ixritix device connected", ToastLevel.Info));
             HoldUntilUnplug(await UploadPipeline.RunAutomaticUploadAsync(ctx), ct);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             AppLogger.LogInfo($"ConnectAsync cancelled for {info.ComPort}");
         }

@@ -114,7 +114,7 @@ internal sealed class TusUploader
                         await UploadFileAsync(file, ct);
                         status = UploadStatus.Ok;
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
                     {
                         throw;
                     }
@@ -194,7 +194,7 @@ internal sealed class TusUploader
                 var segment = buffer.AsMemory(skip, (int)(chunkEnd - serverOffset));
                 return await PatchChunkAsync(location, segment, serverOffset, ct);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 lastEx = ex;

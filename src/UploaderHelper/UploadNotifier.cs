@@ -68,7 +68,7 @@ internal static class UploadNotifier
                 AppLogger.LogInfo($"Upload-complete email sent ({files.Count} file(s)).");
                 break;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ctx.CT.IsCancellationRequested)
             {
                 throw;
             }

@@ -1,5 +1,7 @@
 using System.IO;
 using System.Net;
+using System.Net.Http;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Text.Json;
 using BackendStandIn;
@@ -24,7 +26,8 @@ internal sealed class JobRig : IDisposable
     public readonly CountingKeepAwake KeepAwake = new();
     public readonly DeviceSession Session;
 
-    public JobRig(long maxObjectBytes = 0, string email = Email, string? signingKey = null)
+    /// <param name="stall">Requests that the backend leaves unanswered until the client's one-second timeout ends them.</param>
+    public JobRig(long maxObjectBytes = 0, string email = Email, string? signingKey = null, Func<HttpRequestMessage, bool>? stall = null)
     {
         Drive = Directory.CreateDirectory(Path.Combine(_root, "drive")).FullName;
         // MassStorageReader reads "<drive>\", an ordinary file name on Linux: link it to the drive.
@@ -39,7 +42,14 @@ internal sealed class JobRig : IDisposable
 
         using var doc = JsonDocument.Parse(File.ReadAllText(registry));
         Recorder = new FakeRecorder(email, signingKey ?? doc.RootElement.GetProperty("devices")[0].GetProperty("key").GetString()!);
-        Session = new DeviceSession(() => Recorder, new SupabaseClient(Backend.Url, "test-anon-key"), new Win32VolumeReleaser(0),
+        var supabase = new SupabaseClient(Backend.Url, "test-anon-key");
+        if (stall is not null)
+        {
+            var http = new HttpClient(new Stalling(stall)) { BaseAddress = new Uri(Backend.Url), Timeout = TimeSpan.FromSeconds(1) };
+            http.DefaultRequestHeaders.Add("apikey", "test-anon-key");
+            typeof(SupabaseClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(supabase, http);
+        }
+        Session = new DeviceSession(() => Recorder, supabase, new Win32VolumeReleaser(0),
             KeepAwake, new ListToasts(Toasts), new DefaultUploadPathBuilder());
         Session.LookChanged += look => { lock (Looks) Looks.Add(look); };
     }
@@ -86,6 +96,16 @@ internal sealed class JobRig : IDisposable
         Session.Shutdown();
         Backend.Dispose();
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    private sealed class Stalling(Func<HttpRequestMessage, bool> stall) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (stall(request))
+                await Task.Delay(Timeout.Infinite, ct);
+            return await base.SendAsync(request, ct);
+        }
     }
 
     private sealed class ListToasts(List<ToastMessage> toasts) : IToastService

@@ -39,7 +39,13 @@ public class JobTests
     [Fact]
     public async Task Files_already_in_the_manifest_are_not_uploaded_again_and_are_cleared()
     {
-        using var rig = new JobRig();
+        var preUserCalls = new List<string>();
+        using var rig = new JobRig(stall: r =>
+        {
+            if (r.RequestUri!.AbsolutePath is "/functions/v1/verify-device" or "/functions/v1/resolve-user")
+                lock (preUserCalls) preUserCalls.Add(r.Headers.Authorization!.Parameter!);
+            return false;
+        });
         string path = rig.Recording(S1, "a.bair", 1_000);
         byte[] bytes = File.ReadAllBytes(path);
         await rig.ConnectAsync();
@@ -55,6 +61,9 @@ public class JobTests
         Assert.Single(rig.Outbox());
         Assert.Equal(UiStrings.AutoNothingToUpload, rig.Toasts.Last().Text);
         Assert.Equal(Color.ForestGreen, rig.LastLook.Dot);
+        // The second run authenticates afresh, not with the first run's access token.
+        Assert.Equal(6, preUserCalls.Count);
+        Assert.All(preUserCalls, bearer => Assert.Equal("test-anon-key", bearer));
     }
 
     [Fact]

@@ -301,7 +301,7 @@ internal static class UploadPipeline
                 merged.Complete();
                 ctx.State.RefreshUpload(merged);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ctx.CT.IsCancellationRequested) { throw; }
             catch (Exception rex)
             {
                 AppLogger.LogWarning($"Upload retry {attempt} errored: {rex.Message}");

@@ -42,7 +42,7 @@ internal static class UploadRunner
                     manifest = manifest.With([new ManifestEntry(r.FileName, r.SessionFolderName, r.SizeBytes)]);
                     await supabase.UploadManifestAsync(bucketPath, manifest, c);
                 }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (c.IsCancellationRequested) { throw; }
                 catch (Exception mex)
                 {
                     // Never fatal: a later successful write covers this file.
