@@ -1,8 +1,8 @@
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using BackendStandIn;
 
@@ -17,6 +17,7 @@ internal sealed class JobRig : IDisposable
 {
     public const string DeviceId = "1A2B3C4D";
     public const string Email = "patient@example.org";
+    public const string AnonKey = "test-anon-key";
 
     private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lnx-" + Guid.NewGuid().ToString("N"))).FullName;
     public readonly BackendServer Backend;
@@ -42,11 +43,11 @@ internal sealed class JobRig : IDisposable
 
         using var doc = JsonDocument.Parse(File.ReadAllText(registry));
         Recorder = new FakeRecorder(email, signingKey ?? doc.RootElement.GetProperty("devices")[0].GetProperty("key").GetString()!);
-        var supabase = new SupabaseClient(Backend.Url, "test-anon-key");
+        var supabase = new SupabaseClient(Backend.Url, AnonKey);
         if (stall is not null)
         {
             var http = new HttpClient(new Stalling(stall)) { BaseAddress = new Uri(Backend.Url), Timeout = TimeSpan.FromSeconds(1) };
-            http.DefaultRequestHeaders.Add("apikey", "test-anon-key");
+            http.DefaultRequestHeaders.Add("apikey", AnonKey);
             typeof(SupabaseClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(supabase, http);
         }
         Session = new DeviceSession(() => Recorder, supabase, new Win32VolumeReleaser(0),

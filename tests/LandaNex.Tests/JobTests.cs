@@ -63,7 +63,7 @@ public class JobTests
         Assert.Equal(Color.ForestGreen, rig.LastLook.Dot);
         // The second run authenticates afresh, not with the first run's access token.
         Assert.Equal(6, preUserCalls.Count);
-        Assert.All(preUserCalls, bearer => Assert.Equal("test-anon-key", bearer));
+        Assert.All(preUserCalls, bearer => Assert.Equal(JobRig.AnonKey, bearer));
     }
 
     [Fact]
