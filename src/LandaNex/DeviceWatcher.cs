@@ -187,12 +187,12 @@ internal sealed class DeviceWatcher : IDisposable
         }
 
         double seconds = (DateTime.UtcNow - started).TotalSeconds;
-        if (info is { } found2)
+        if (info is { } located)
         {
             AppLogger.LogInfo(
-                $"Ixritix located {seconds:0.0} s after its USB arrival: {found2.ComPort}, " +
-                $"drive {(found ? found2.DrivePath : "not identified")}.");
-            TryRaiseConnected(found2, generation);
+                $"Ixritix located {seconds:0.0} s after its USB arrival: {located.ComPort}, " +
+                $"drive {(found ? located.DrivePath : "not identified")}.");
+            TryRaiseConnected(located, generation);
         }
         else
         {

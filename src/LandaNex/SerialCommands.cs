@@ -108,12 +108,12 @@ internal static class SerialResponseParser
     /// <summary>Parses a "?" response into the hardware identity fields.</summary>
     internal static DeviceIdentity ParseIdentity(string raw)
     {
-        Match deviceRev = Regex.Match(raw, @"Firmware Rev:\s*(.+)");
-        Match serial    = Regex.Match(raw, @"Serial #:\s*([0-9a-fA-F]+)");
+        Match firmwareRev = Regex.Match(raw, @"Firmware Rev:\s*(.+)");
+        Match serial      = Regex.Match(raw, @"Serial #:\s*([0-9a-fA-F]+)");
         if (!serial.Success)
             throw new InvalidDataException("Serial number not found in device response:\n" + raw);
         return new DeviceIdentity(serial.Groups[1].Value.Trim(),
-                          deviceRev.Success ? deviceRev.Groups[1].Value.Trim() : "unknown");
+                          firmwareRev.Success ? firmwareRev.Groups[1].Value.Trim() : "unknown");
     }
 
     internal static string ParseSignResponse(string line)

@@ -96,7 +96,7 @@ internal sealed class TusUploader
     }
 
     // Up to 3 files upload concurrently.
-    internal async Task UploadAllAsync(IReadOnlyList<AudioFile> files, UploadResults session, Func<FileUploadResult, CancellationToken, Task>? onFileUploaded = null, CancellationToken ct = default)
+    internal async Task UploadAllAsync(IReadOnlyList<AudioFile> files, UploadResults results, Func<FileUploadResult, CancellationToken, Task>? onFileUploaded = null, CancellationToken ct = default)
     {
         SemaphoreSlim semaphore = new(3, 3);
         try
@@ -125,7 +125,7 @@ internal sealed class TusUploader
                         error = ErrorMessages.ForFileUpload(ex);
                     }
                     var result = new FileUploadResult(file.FileName, file.SizeBytes, status, error, file.SessionFolderName);
-                    session.AddResult(result);
+                    results.AddResult(result);
                     if (status == UploadStatus.Ok && onFileUploaded != null)
                     {
                         await onFileUploaded(result, ct);

@@ -292,19 +292,19 @@ internal static class UploadPipeline
                 // the initial upload, then merge: the pass outcomes replace the failed
                 // results and every other result is kept.
                 UploadManifest manifest = await ctx.Supabase.DownloadManifestAsync(bucketPath, ctx.CT) ?? new UploadManifest();
-                var retrySession = new UploadResults();
-                await UploadRunner.RunAsync(ctx.Supabase, bucketPath, token, ctx.PathBuilder, toRetry, retrySession, manifest, ctx.CT);
+                var retryResults = new UploadResults();
+                await UploadRunner.RunAsync(ctx.Supabase, bucketPath, token, ctx.PathBuilder, toRetry, retryResults, manifest, ctx.CT);
 
                 var merged = new UploadResults();
                 foreach (FileUploadResult r in results.Files.Where(f => f.Status != UploadStatus.Failed)) merged.AddResult(r);
-                foreach (FileUploadResult r in retrySession.Files) merged.AddResult(r);
+                foreach (FileUploadResult r in retryResults.Files) merged.AddResult(r);
                 merged.Complete();
                 ctx.State.RefreshUpload(merged);
             }
             catch (OperationCanceledException) when (ctx.CT.IsCancellationRequested) { throw; }
-            catch (Exception rex)
+            catch (Exception ex)
             {
-                AppLogger.LogWarning($"Upload retry {attempt} errored: {rex.Message}");
+                AppLogger.LogWarning($"Upload retry {attempt} errored: {ex.Message}");
                 break;
             }
 

@@ -20,7 +20,7 @@ internal static class UploadRunner
         string accessToken,
         IUploadPathBuilder pathBuilder,
         IReadOnlyList<AudioFile> toUpload,
-        UploadResults session,
+        UploadResults results,
         UploadManifest manifest,
         CancellationToken ct)
     {
@@ -33,7 +33,7 @@ internal static class UploadRunner
         var uploader = supabase.CreateTusUploader(bucketPath, accessToken, pathBuilder);
         await uploader.UploadAllAsync(
             toUpload,
-            session,
+            results,
             async (r, c) =>
             {
                 await manifestLock.WaitAsync(c);
@@ -43,16 +43,16 @@ internal static class UploadRunner
                     await supabase.UploadManifestAsync(bucketPath, manifest, c);
                 }
                 catch (OperationCanceledException) when (c.IsCancellationRequested) { throw; }
-                catch (Exception mex)
+                catch (Exception ex)
                 {
                     // Never fatal: a later successful write covers this file.
-                    AppLogger.LogWarning($"Incremental manifest write failed for {r.FileName} (covered by a later write): {mex.Message}");
+                    AppLogger.LogWarning($"Incremental manifest write failed for {r.FileName} (covered by a later write): {ex.Message}");
                 }
                 finally { manifestLock.Release(); }
             }, ct);
 
         // End-of-run write whenever at least one file uploaded.
-        if (session.Files.Any(f => f.Status == UploadStatus.Ok))
+        if (results.Files.Any(f => f.Status == UploadStatus.Ok))
         {
             await supabase.UploadManifestAsync(bucketPath, manifest, ct);
         }
