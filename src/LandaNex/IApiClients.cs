@@ -1,8 +1,6 @@
-using LandaNex;
-
 namespace LandaNex;
 
-/// <summary>The serial operations the install flow uses; fakeable in tests.</summary>
+/// <summary>The serial operations the pipeline uses; fakeable in tests.</summary>
 internal interface ISerialComms : IDisposable
 {
     bool IsOpen { get; }

@@ -19,11 +19,9 @@ internal static class UploadNotifier
     /// </summary>
     public static IReadOnlyList<UploadNotifyFile> BuildFiles(IReadOnlyList<FileUploadResult> results)
     {
-        var safe = new List<UploadNotifyFile>();
-        safe.AddRange(results.Select(f =>
+        var files = new List<UploadNotifyFile>();
+        files.AddRange(results.Select(f =>
         {
-            string name = f.FileName;
-            string folder = f.SessionFolderName;
             string status = f.Status switch
             {
                 UploadStatus.Ok => "✓",
@@ -31,10 +29,10 @@ internal static class UploadNotifier
                 UploadStatus.Empty => "Empty file (0 bytes) — not uploaded",
                 _ => f.ErrorMessage ?? "Upload failed",
             };
-            return new UploadNotifyFile(name, folder, status);
+            return new UploadNotifyFile(f.FileName, f.SessionFolderName, status);
         }));
 
-        return safe;
+        return files;
     }
 
     public static async Task NotifyAsync(PipelineContext ctx)
