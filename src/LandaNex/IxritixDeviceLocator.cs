@@ -128,32 +128,28 @@ internal static class IxritixDeviceLocator
         }
 
         var found = new List<PnpDisk>();
-        var searcher = new ManagementObjectSearcher(
+        using var searcher = new ManagementObjectSearcher(
             "SELECT DeviceID, PNPDeviceID, Name FROM Win32_PnPEntity WHERE PNPClass = 'DiskDrive'");
-        try
+        foreach (ManagementObject entity in searcher.Get())
         {
-            foreach (ManagementObject entity in searcher.Get())
+            try
             {
-                try
-                {
-                    var pnpId = entity["PNPDeviceID"]?.ToString();
-                    if (string.IsNullOrEmpty(pnpId) || !disksByPnp.TryGetValue(pnpId, out var d))
-                        continue;
+                var pnpId = entity["PNPDeviceID"]?.ToString();
+                if (string.IsNullOrEmpty(pnpId) || !disksByPnp.TryGetValue(pnpId, out var d))
+                    continue;
 
-                    var letter = ResolveDriveLetter(d.DeviceID);
-                    if (!string.IsNullOrEmpty(letter))
-                        found.Add(new PnpDisk(pnpId, GetContainerId(entity), letter, d.Model));
-                }
-                catch (Exception ex)
-                {
-                    // Skip that one disk rather than failing the whole locate — the other
-                    // disks still need to be counted for ambiguity.
-                    AppLogger.LogInfo($"Skipped a USB disk while matching drives ({ex.GetType().Name}).");
-                }
+                var letter = ResolveDriveLetter(d.DeviceID);
+                if (!string.IsNullOrEmpty(letter))
+                    found.Add(new PnpDisk(pnpId, GetContainerId(entity), letter, d.Model));
             }
-            return found;
+            catch (Exception ex)
+            {
+                // Skip that one disk rather than failing the whole locate — the other
+                // disks still need to be counted for ambiguity.
+                AppLogger.LogInfo($"Skipped a USB disk while matching drives ({ex.GetType().Name}).");
+            }
         }
-        finally { searcher.Dispose(); }
+        return found;
     }
 
     /// <summary>
@@ -168,7 +164,7 @@ internal static class IxritixDeviceLocator
                 $"WHERE AssocClass = Win32_DiskDriveToDiskPartition");
             foreach (ManagementBaseObject p in partitions.Get())
             {
-                var partitionId = ((ManagementObject)p)["DeviceID"]?.ToString();
+                var partitionId = p["DeviceID"]?.ToString();
                 if (string.IsNullOrEmpty(partitionId))
                     continue;
 
@@ -177,7 +173,7 @@ internal static class IxritixDeviceLocator
                     $"WHERE AssocClass = Win32_LogicalDiskToPartition");
                 foreach (ManagementBaseObject l in logical.Get())
                 {
-                    var letter = ((ManagementObject)l)["DeviceID"]?.ToString();
+                    var letter = l["DeviceID"]?.ToString();
                     if (!string.IsNullOrEmpty(letter))
                         return letter;
                 }

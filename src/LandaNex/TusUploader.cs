@@ -98,51 +98,44 @@ internal sealed class TusUploader
     // Up to 3 files upload concurrently.
     internal async Task UploadAllAsync(IReadOnlyList<AudioFile> files, UploadResults results, Func<FileUploadResult, CancellationToken, Task>? onFileUploaded = null, CancellationToken ct = default)
     {
-        SemaphoreSlim semaphore = new(3, 3);
-        try
+        using SemaphoreSlim semaphore = new(3, 3);
+        var tasks = files.Select(async file =>
         {
-            var tasks = files.Select(async file =>
+            await semaphore.WaitAsync(ct);
+            try
             {
-                await semaphore.WaitAsync(ct);
+                ct.ThrowIfCancellationRequested();
+                string? error = null;
+                UploadStatus status;
                 try
                 {
-                    ct.ThrowIfCancellationRequested();
-                    string? error = null;
-                    UploadStatus status;
-                    try
-                    {
-                        await UploadFileAsync(file, ct);
-                        status = UploadStatus.Ok;
-                    }
-                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
-                    {
-                        throw;
-                    }
-                    catch (Exception ex)
-                    {
-                        status = UploadStatus.Failed;
-                        AppLogger.LogError($"Upload failed for {file.FileName}", ex);
-                        error = ErrorMessages.ForFileUpload(ex);
-                    }
-                    var result = new FileUploadResult(file.FileName, file.SizeBytes, status, error, file.SessionFolderName);
-                    results.AddResult(result);
-                    if (status == UploadStatus.Ok && onFileUploaded != null)
-                    {
-                        await onFileUploaded(result, ct);
-                    }
+                    await UploadFileAsync(file, ct);
+                    status = UploadStatus.Ok;
                 }
-                finally
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
-                    semaphore.Release();
+                    throw;
                 }
-            }).ToList();
+                catch (Exception ex)
+                {
+                    status = UploadStatus.Failed;
+                    AppLogger.LogError($"Upload failed for {file.FileName}", ex);
+                    error = ErrorMessages.ForFileUpload(ex);
+                }
+                var result = new FileUploadResult(file.FileName, file.SizeBytes, status, error, file.SessionFolderName);
+                results.AddResult(result);
+                if (status == UploadStatus.Ok && onFileUploaded != null)
+                {
+                    await onFileUploaded(result, ct);
+                }
+            }
+            finally
+            {
+                semaphore.Release();
+            }
+        }).ToList();
 
-            await Task.WhenAll(tasks);
-        }
-        finally
-        {
-            semaphore.Dispose();
-        }
+        await Task.WhenAll(tasks);
     }
 
     private async Task UploadFileAsync(AudioFile file, CancellationToken ct)
