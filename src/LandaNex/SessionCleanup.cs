@@ -174,8 +174,8 @@ internal static class SessionCleanup
     {
         try
         {
-            return System.IO.Directory.EnumerateFileSystemEntries(folderPath)
-                .Select(System.IO.Path.GetFileName)
+            return Directory.EnumerateFileSystemEntries(folderPath)
+                .Select(Path.GetFileName)
                 .Where(n => !string.IsNullOrEmpty(n))
                 .ToList()!;
         }

@@ -210,16 +210,13 @@ internal static class UploadPipeline
     /// </summary>
     private static async Task<VolumeRelease> EndRunAsync(PipelineContext ctx, string text, ToastLevel level, Action? setState = null)
     {
-        IVolumeReleaser volume = ctx.Volume;
-
         // Resolve the release drive before finishing the run.
         string? drive = ctx.State.Storage?.DrivePath ?? ctx.Device.DrivePath;
-        VolumeRelease release = await ReleaseDriveAsync(volume, drive, ctx.CT);
+        VolumeRelease release = await ReleaseDriveAsync(ctx.Volume, drive, ctx.CT);
 
-        Func<Action?, bool>? tryFinishRun = ctx.TryFinishRun;
-        if (tryFinishRun is not null)
+        if (ctx.TryFinishRun is not null)
         {
-            if (!tryFinishRun(setState))
+            if (!ctx.TryFinishRun(setState))
             {
                 release.Dispose();
                 throw new OperationCanceledException("Unplugged as the run was ending", ctx.CT);
