@@ -108,7 +108,7 @@ internal sealed class DeviceSession
 
             PipelineContext ctx = BuildContext(info, serial, ct);
             await UploadPipeline.RunConnectAsync(ctx);
-            _toast.Show(new ToastMessage("Ixritix device connected", ToastLevel.Info));
+            _toast.Show(new ToastMessage(UiStrings.DeviceConnectedToast, ToastLevel.Info));
             HoldUntilUnplug(await UploadPipeline.RunAutomaticUploadAsync(ctx), ct);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -205,7 +205,7 @@ internal sealed class DeviceSession
 
         if (wasRunning)
             _toast.Show(new ToastMessage(
-                "Device disconnected before it finished. Reconnect it to continue -- nothing was lost.",
+                UiStrings.DeviceDisconnectedToast,
                 ToastLevel.Error, 8000, true));
     }
 

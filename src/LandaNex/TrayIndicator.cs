@@ -53,10 +53,10 @@ internal sealed class TrayIndicator
         var look = state switch
         {
             SessionState.DeviceDetected or SessionState.Authenticating or SessionState.Uploading
-                => new TrayLook(Color.Goldenrod, "Ixritix -- uploading..."),
-            SessionState.Complete => new TrayLook(Color.ForestGreen, "Ixritix -- upload complete, safe to unplug"),
-            SessionState.Unlinked or SessionState.Failed => new TrayLook(Color.Firebrick, "Ixritix -- attention needed (see notification)"),
-            _ => new TrayLook(null, "LandaNex -- no device"),
+                => new TrayLook(Color.Goldenrod, UiStrings.TrayWorking),
+            SessionState.Complete => new TrayLook(Color.ForestGreen, UiStrings.TrayComplete),
+            SessionState.Unlinked or SessionState.Failed => new TrayLook(Color.Firebrick, UiStrings.TrayAttention),
+            _ => new TrayLook(null, UiStrings.TrayIdle),
         };
 
         // A persisted look keeps its color but its tooltip speaks of the last run.
@@ -65,8 +65,8 @@ internal sealed class TrayIndicator
             look = look with
             {
                 Tooltip = state == SessionState.Complete
-                    ? "Ixritix -- last upload completed"
-                    : "Ixritix -- last run needed attention",
+                    ? UiStrings.TrayLastComplete
+                    : UiStrings.TrayLastAttention,
             };
         }
 

@@ -120,7 +120,7 @@ internal static class UploadPipeline
             // While a real upload is in flight, just note it's happening.
             if (toUpload.Count > 0)
             {
-                ctx.Toast.Show(new ToastMessage("Uploading recordings -- keep the device connected.", ToastLevel.Info, 4000, false));
+                ctx.Toast.Show(new ToastMessage(UiStrings.AutoUploadStarted, ToastLevel.Info, 4000, false));
             }
 
             await UploadRunner.RunAsync(ctx.Supabase, auth.BucketPath, auth.AccessToken, ctx.PathBuilder, toUpload, results, startManifest, ctx.CT);
@@ -137,13 +137,13 @@ internal static class UploadPipeline
         if (string.IsNullOrEmpty(ctx.Device.DrivePath))
         {
             AppLogger.LogWarning("Recorder storage not identified — nothing read, nothing uploaded.");
-            return await EndRunAsync(ctx, "Recorder detected, but its storage couldn't be identified. Nothing was uploaded; your recordings are still on the recorder.", ToastLevel.Error, () => ctx.State.SetFailed());
+            return await EndRunAsync(ctx, UiStrings.AutoStorageNotIdentified, ToastLevel.Error, () => ctx.State.SetFailed());
         }
 
         if (ctx.State.Storage is not { Sessions.Count: > 0 } startStorage)
         {
             AppLogger.LogInfo("No recordings on device — nothing to upload.");
-            return await EndRunAsync(ctx, "No new recordings found to upload -- safe to unplug.", ToastLevel.Info, () => ctx.State.SetNothingToUpload());
+            return await EndRunAsync(ctx, UiStrings.AutoNothingToUpload, ToastLevel.Info, () => ctx.State.SetNothingToUpload());
         }
 
         try
@@ -157,17 +157,17 @@ internal static class UploadPipeline
         catch (EdgeFunctionException authError)
         {
             AppLogger.LogError("Device authentication failed", authError);
-            return await EndRunAsync(ctx, "This device couldn't be verified. Please contact your care team.", ToastLevel.Error, () => ctx.State.SetFailed());
+            return await EndRunAsync(ctx, UiStrings.AutoDeviceNotAuthed, ToastLevel.Error, () => ctx.State.SetFailed());
         }
         catch (Exception ex)
         {
             AppLogger.LogError("Automatic upload failed before completion", ex);
-            return await EndRunAsync(ctx, "Upload failed. Reconnect the device to try again -- your recordings are safe on the device.", ToastLevel.Error, () => ctx.State.SetFailed());
+            return await EndRunAsync(ctx, UiStrings.AutoUploadFailed, ToastLevel.Error, () => ctx.State.SetFailed());
         }
 
         if (ctx.State.State is SessionState.Unlinked)
         {
-            return await EndRunAsync(ctx, "This device isn't linked to a registered account. No recordings were uploaded.", ToastLevel.Error);
+            return await EndRunAsync(ctx, UiStrings.AutoUserNotAuthed, ToastLevel.Error);
         }
         if (ctx.State.State is not SessionState.Complete)
         {
@@ -198,9 +198,9 @@ internal static class UploadPipeline
         bool anySucceeded = ctx.State.Upload?.Files.Any(f => f.Status == UploadStatus.Ok) == true;
         if (anyFailed)
         {
-            return await EndRunAsync(ctx, "Some recordings couldn't be uploaded. Reconnect the device to try again -- nothing was lost.", ToastLevel.Error, () => ctx.State.SetFailed());
+            return await EndRunAsync(ctx, UiStrings.AutoUploadIncomplete, ToastLevel.Error, () => ctx.State.SetFailed());
         }
-        return await EndRunAsync(ctx, anySucceeded ? "Upload complete -- this device is safe to unplug and turn off." : "No new recordings found to upload -- safe to unplug.", ToastLevel.Info);
+        return await EndRunAsync(ctx, anySucceeded ? UiStrings.AutoUploadComplete : UiStrings.AutoNothingToUpload, ToastLevel.Info);
     }
 
     /// <summary>
