@@ -98,8 +98,16 @@ internal sealed class DeviceSession
             ISerialComms? replaced;
             lock (_deviceLock)
             {
-                replaced = _serial;
-                _serial = serial;
+                // A run superseded before it got here leaves the live run's port alone.
+                if (ct.IsCancellationRequested)
+                {
+                    replaced = serial;
+                }
+                else
+                {
+                    replaced = _serial;
+                    _serial = serial;
+                }
             }
             replaced?.Dispose();
 

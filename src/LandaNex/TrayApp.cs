@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace LandaNex;
@@ -72,8 +73,14 @@ internal sealed class TrayApp : ApplicationContext
         }
         _notifyIcon.Icon = _composedIcon ?? _brandIcon;
         _notifyIcon.Text = look.Tooltip;
+        // Icon.FromHandle does not own the handle GetHicon made; on Windows it is destroyed here.
+        if (previous is not null && Environment.OSVersion.Platform == PlatformID.Win32NT)
+            DestroyIcon(previous.Handle);
         previous?.Dispose();
     }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool DestroyIcon(IntPtr icon);
 
     private void Exit()
     {

@@ -161,7 +161,7 @@ internal sealed class TusUploader
         {
             ct.ThrowIfCancellationRequested();
             int n = await stream.ReadAsync(buffer.AsMemory(0, ChunkSize), ct);
-            if (n == 0) break; // EOF before the expected size
+            if (n == 0) throw new EndOfStreamException($"'{file.FileName}' ended at byte {readPos} of {file.SizeBytes}.");
             long chunkEnd = readPos + n;
             // The buffer holds absolute file bytes [readPos, chunkEnd); the server owns offset serverOffset.
             // Skip (never send) bytes the server already has - that's the resume case after a retry.

@@ -50,12 +50,16 @@ internal sealed class JobRig : IDisposable
             http.DefaultRequestHeaders.Add("apikey", AnonKey);
             typeof(SupabaseClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(supabase, http);
         }
-        Session = new DeviceSession(() => Recorder, supabase, new Win32VolumeReleaser(0),
+        OpenSerial = () => Recorder;
+        Session = new DeviceSession(() => OpenSerial(), supabase, new Win32VolumeReleaser(0),
             KeepAwake, new ListToasts(Toasts), new DefaultUploadPathBuilder());
         Session.LookChanged += look => { lock (Looks) Looks.Add(look); };
     }
 
     public string Drive { get; }
+
+    /// <summary>The serial port each run opens; the recorder unless a test says otherwise.</summary>
+    public Func<ISerialComms> OpenSerial;
 
     [System.Runtime.InteropServices.DllImport("libc")]
     private static extern int symlink(string target, string linkPath);

@@ -133,6 +133,32 @@ public class JobTests
     }
 
     [Fact]
+    public async Task A_run_superseded_before_it_opens_the_port_leaves_the_new_runs_port_alone()
+    {
+        using var rig = new JobRig();
+        rig.Recording(S1, "a.bair", 1_000);
+        var stale = new FakeRecorder(JobRig.Email, "");
+        using var opening = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        rig.OpenSerial = () => { opening.Set(); release.Wait(); return stale; };
+        rig.Session.OnConnected(new DeviceInfo("COM7", rig.Drive));
+        opening.Wait();
+
+        rig.OpenSerial = () => rig.Recorder;
+        rig.Recorder.SignGate = new TaskCompletionSource<bool>();
+        rig.Session.OnConnected(new DeviceInfo("COM7", rig.Drive));
+        await rig.Recorder.SignReached.Task;
+        release.Set();
+        Assert.True(SpinWait.SpinUntil(() => stale.Disposed || rig.Recorder.Disposed, 5000));
+        rig.Recorder.SignGate.SetResult(true);
+        await rig.Session.CurrentRun;
+
+        Assert.False(rig.Recorder.Disposed);
+        Assert.True(stale.Disposed);
+        Assert.Equal(SessionState.Complete, rig.Session.State.State);
+    }
+
+    [Fact]
     public async Task A_recorder_with_no_recordings_completes_with_nothing_to_upload()
     {
         using var rig = new JobRig();
@@ -156,5 +182,24 @@ public class JobTests
         Assert.Null(rig.Stored(S1, "empty.bair"));
         Assert.DoesNotContain(rig.Manifest()!.Files, e => e.Name == "empty.bair");
         Assert.Contains("Empty file (0 bytes)", Assert.Single(rig.Outbox()));
+    }
+
+    [Fact]
+    public async Task A_file_that_got_shorter_since_it_was_listed_fails_and_stays_on_the_recorder()
+    {
+        string path = "";
+        using var rig = new JobRig(stall: r =>
+        {
+            if (r.Headers.Contains("Upload-Length"))
+                File.WriteAllBytes(path, new byte[500]);
+            return false;
+        });
+        path = rig.Recording(S1, "a.bair", 1_000);
+        await rig.ConnectAsync();
+
+        Assert.Equal(UploadStatus.Failed, Assert.Single(rig.Session.State.Upload!.Files).Status);
+        Assert.Empty(rig.Manifest()?.Files ?? new());
+        Assert.True(File.Exists(path));
+        Assert.Equal(SessionState.Failed, rig.Session.State.State);
     }
 }
